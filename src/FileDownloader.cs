@@ -318,7 +318,7 @@ namespace Zennorio.Updater2
 
         private static bool VerifyDigitalSignature(string filePath)
         {
-            var ext = Path.GetExtension(filePath);
+            var ext = Path.GetExtension(filePath.EndsWith(".part", StringComparison.OrdinalIgnoreCase) ? Path.ChangeExtension(filePath, null) : filePath);
             if (!string.Equals(ext, ".exe", StringComparison.OrdinalIgnoreCase) &&
                 !string.Equals(ext, ".msi", StringComparison.OrdinalIgnoreCase))
                 return true;
