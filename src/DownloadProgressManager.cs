@@ -24,7 +24,7 @@ namespace Zennorio.Updater2
 
             var seconds = this.stopwatch.Elapsed.TotalSeconds;
             var bytesPerSecond = seconds > 0 ? (this.BytesDownloaded - this.offset) / seconds : 0;
-            var remainingTime = bytesPerSecond > 0
+            var remainingTime = bytesPerSecond > 0 && this.expectedFileLength >= 0
                 ? TimeSpan.FromSeconds((this.expectedFileLength - this.BytesDownloaded) / bytesPerSecond)
                 : TimeSpan.Zero;
 

@@ -138,7 +138,7 @@ namespace Zennorio.Updater2
 
             var tempFilePath = filePath + ".part";
 
-            if (IsDownloadedFileValid(tempFilePath, md5))
+            if (!string.IsNullOrEmpty(md5) && IsDownloadedFileValid(tempFilePath, md5))
             {
                 if (token.IsCancellationRequested)
                     return DownloadResult.Cancelled;
@@ -255,14 +255,14 @@ namespace Zennorio.Updater2
                 if (token.IsCancellationRequested)
                     return DownloadResult.Cancelled;
 
-                if (offset != 0 &&
+                if (offset != 0 && (response.StatusCode != HttpStatusCode.PartialContent ||
                     !string.Equals(response.Headers["Accept-Ranges"], "bytes", StringComparison.OrdinalIgnoreCase) &&
-                    string.IsNullOrEmpty(response.Headers["Content-Range"]))
+                    string.IsNullOrEmpty(response.Headers["Content-Range"])))
                 {
                     throw new NotSupportedException("The server does not support resuming!");
                 }
 
-                var expectedFileLength = offset + response.ContentLength;
+                var expectedFileLength = response.ContentLength < 0 ? -1 : offset + response.ContentLength;
 
                 if (progress != null)
                 {
@@ -286,17 +286,17 @@ namespace Zennorio.Updater2
                         fileStream.Write(buffer, 0, bytesRead);
                         fileStream.Flush(true);
 
+                        var progressReport = p.OnProgress(bytesRead);
                         if (progress != null)
                         {
-                            var progressReport = p.OnProgress(bytesRead);
                             progress.Report(progressReport);
                         }
                     }
 
-                    if (p.BytesDownloaded == expectedFileLength)
+                    if (expectedFileLength < 0 || p.BytesDownloaded == expectedFileLength)
                     {
                         // 100% progress report
-                        progress?.Report(new DownloadProgress(expectedFileLength, expectedFileLength, 0, TimeSpan.Zero));
+                        progress?.Report(new DownloadProgress(p.BytesDownloaded, p.BytesDownloaded, 0, TimeSpan.Zero));
                         return DownloadResult.Success;
                     }
                     else

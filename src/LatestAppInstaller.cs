@@ -305,14 +305,6 @@ namespace Zennorio.Updater2
         }
 
         private static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(2);
-        private static readonly object syncLock = new object();
-        private static string raw_json = null;
-
-        private static string RawJson
-        {
-            get { lock (syncLock) { return raw_json; } }
-            set { lock (syncLock) { raw_json = value; } }
-        }
 
         public static LatestAppInstaller DownloadLatestInfo(string url, Dictionary<string, string> clientInfoDict, IUpdaterIntegration app)
         {
@@ -363,35 +355,32 @@ namespace Zennorio.Updater2
             if (app is null)
                 throw new ArgumentNullException(nameof(app));
 
-            DownloadJsonInBackground(url);
+            var download = DownloadJsonInBackground(url);
 
             var sw = Stopwatch.StartNew();
             while (sw.Elapsed <= DefaultTimeout)
             {
-                var json = RawJson;
-                if (json != null)
+                if (download.IsCompleted)
                     break;
 
                 Thread.Sleep(100);
             }
 
-            return Parse(RawJson, url, clientInfoDict, app, out deviceSpecificUpdates, out jsonRegexMatchUrl);
+            return Parse(download.IsCompleted ? download.Result : null, url, clientInfoDict, app, out deviceSpecificUpdates, out jsonRegexMatchUrl);
         }
 
-        private static void DownloadJsonInBackground(string url)
+        private static Task<string> DownloadJsonInBackground(string url)
         {
-            RawJson = null;
-
-            Task.Factory.StartNew(() =>
+            return Task.Factory.StartNew(() =>
             {
                 try
                 {
                     var s = DownloadString(url);
-                    RawJson = s;
+                    return s;
                 }
                 catch
                 {
-                    RawJson = string.Empty;
+                    return string.Empty;
                 }
             });
         }
@@ -403,10 +392,7 @@ namespace Zennorio.Updater2
             request.Timeout = (int)DefaultTimeout.TotalMilliseconds;
             request.ReadWriteTimeout = request.Timeout;
 
-            Task.Factory.StartNew(() =>
-            {
-                Thread.Sleep(DefaultTimeout);
-            }).ContinueWith(_ =>
+            Task.Delay(DefaultTimeout).ContinueWith(_ =>
             {
                 try
                 {

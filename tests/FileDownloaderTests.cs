@@ -61,11 +61,34 @@ namespace Zennorio.Updater2.Tests
         [Fact]
         public void PartFileIsResumedWithARangeRequest()
         {
-            File.WriteAllBytes(this.target + ".part", this.content.Take(50_000).ToArray());
+            foreach (var md5 in new[] { this.md5, null })
+            {
+                File.Delete(this.target);
+                File.WriteAllBytes(this.target + ".part", this.content.Take(50_000).ToArray());
 
-            Assert.True(FileDownloader.Download(new[] { this.url }, this.target, this.md5));
-            Assert.Equal(this.content, File.ReadAllBytes(this.target));
-            Assert.Equal(new[] { "/installer.bin bytes=50000-" }, this.server.Requests);
+                Assert.True(FileDownloader.Download(new[] { this.url }, this.target, md5, maxRetries: 1));
+                Assert.Equal(this.content, File.ReadAllBytes(this.target));
+            }
+
+            Assert.Equal(new[] { "/installer.bin bytes=50000-", "/installer.bin bytes=50000-" }, this.server.Requests);
+
+            // A whole file sent back is not appended to the part.
+            File.Delete(this.target);
+            File.WriteAllBytes(this.target + ".part", this.content.Take(50_000).ToArray());
+            this.server.IgnoresRange = true;
+
+            Assert.IsType<NotSupportedException>(Assert.Throws<AggregateException>(() => FileDownloader.Download(new[] { this.url }, this.target, maxRetries: 1)).InnerException);
+            Assert.False(File.Exists(this.target));
+        }
+
+        [Fact]
+        public void ResponseWithoutLengthIsCompleteWhenItEnds()
+        {
+            this.server.Chunked = true;
+            var progress = new SyncProgress();
+
+            Assert.True(FileDownloader.Download(new[] { this.url }, this.target, this.md5, progress, maxRetries: 1));
+            Assert.Equal(this.content.Length, progress.Last().TotalBytes);
         }
 
         [Fact]
@@ -99,6 +122,11 @@ namespace Zennorio.Updater2.Tests
                 try
                 {
                     Assert.True(FileDownloader.Download(new[] { this.server.Url + "signed.exe" }, Path.Combine(this.folder, "signed.exe")));
+
+                    var tampered = File.ReadAllBytes(Path.Combine(this.server.Folder, "signed.exe"));
+                    tampered[0x50] ^= 0xFF;
+                    File.WriteAllBytes(Path.Combine(this.server.Folder, "tampered.exe"), tampered);
+                    Assert.False(FileDownloader.Download(new[] { this.server.Url + "tampered.exe" }, Path.Combine(this.folder, "tampered.exe")));
                 }
                 finally
                 {

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 using Zennorio.Utils;
 
@@ -76,6 +77,22 @@ namespace Zennorio.Updater2.Tests
 
             Assert.Equal(new Version(3, 0), latest.Version);
             Assert.Contains("/device.json?channel=stable", this.server.Requests);
+        }
+
+        [Fact]
+        public async Task ChecksAtTheSameTimeEachGetTheirOwnJson()
+        {
+            this.Serve("a.json", Metadata("2.0"));
+            this.Serve("b.json", Metadata("3.0"));
+            // One check alone first (the first one in a run is slow), then two at once, answered 300 ms apart.
+            Assert.Equal(new Version(2, 0), LatestAppInstaller.DownloadLatestInfo(this.server.Url + "a.json", this.clientInfo, this.app)?.Version);
+            this.server.Delay = TimeSpan.FromMilliseconds(300);
+
+            var b = Task.Factory.StartNew(() => LatestAppInstaller.DownloadLatestInfo(this.server.Url + "b.json", this.clientInfo, this.app), TaskCreationOptions.LongRunning);
+            var a = LatestAppInstaller.DownloadLatestInfo(this.server.Url + "a.json", this.clientInfo, this.app);
+
+            Assert.Equal(new Version(2, 0), a?.Version);
+            Assert.Equal(new Version(3, 0), (await b)?.Version);
         }
 
         [Fact]

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Zennorio.Updater2.Tests
 {
-    // Serves a temporary folder over HTTP on 127.0.0.1, honouring "Range: bytes=N-".
+    // Serves a temporary folder over HTTP on 127.0.0.1, advertising and (unless told not to) honouring "Range: bytes=N-".
     internal sealed class TestServer : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
@@ -31,6 +31,12 @@ namespace Zennorio.Updater2.Tests
 
         // Each request's path and query, then its Range header if any.
         public List<string> Requests { get; } = new List<string>();
+
+        public TimeSpan Delay { get; set; }
+
+        public bool IgnoresRange { get; set; }
+
+        public bool Chunked { get; set; }
 
         public static int FreePort()
         {
@@ -61,6 +67,7 @@ namespace Zennorio.Updater2.Tests
                     return;
                 }
 
+                await Task.Delay(this.Delay);
                 using (var response = context.Response)
                 {
                     var range = context.Request.Headers["Range"];
@@ -78,14 +85,20 @@ namespace Zennorio.Updater2.Tests
 
                     var bytes = File.ReadAllBytes(path);
                     var offset = 0;
-                    if (range != null)
+                    response.AddHeader("Accept-Ranges", "bytes");
+                    if (range != null && !this.IgnoresRange)
                     {
                         offset = int.Parse(range.Substring("bytes=".Length).TrimEnd('-'));
                         response.StatusCode = 206;
                         response.AddHeader("Content-Range", $"bytes {offset}-{bytes.Length - 1}/{bytes.Length}");
                     }
 
-                    response.ContentLength64 = bytes.Length - offset;
+                    response.SendChunked = this.Chunked;
+                    if (!this.Chunked)
+                    {
+                        response.ContentLength64 = bytes.Length - offset;
+                    }
+
                     response.OutputStream.Write(bytes, offset, bytes.Length - offset);
                 }
             }
