@@ -225,8 +225,7 @@ namespace Zennorio.Updater2
 
         private static long GetFileLength(string filePath)
         {
-            var fileInfo = new FileInfo(filePath);
-            return fileInfo.Length;
+            return new FileInfo(filePath).Length;
         }
 
         private static DownloadResult Download(string url, long offset, FileStream fileStream, CancellationToken token, string md5, IProgress<DownloadProgress> progress)

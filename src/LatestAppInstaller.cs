@@ -330,15 +330,11 @@ namespace Zennorio.Updater2
 
                     var urlNew = DeviceSpecificUpdates.ReplaceUrlFileName(url, fileName);
 
-                    var latestDevSpecifc = DownloadSingleUrl(urlNew, null, app, out _, out _);
-
-                    return latestDevSpecifc;
+                    return DownloadSingleUrl(urlNew, null, app, out _, out _);
                 }
                 else if (!string.IsNullOrEmpty(jsonMatchUrl))
                 {
-                    var latestJsonMatch = DownloadSingleUrl(jsonMatchUrl, null, app, out _, out _);
-
-                    return latestJsonMatch;
+                    return DownloadSingleUrl(jsonMatchUrl, null, app, out _, out _);
                 }
 
                 return latest;
@@ -375,8 +371,7 @@ namespace Zennorio.Updater2
             {
                 try
                 {
-                    var s = DownloadString(url);
-                    return s;
+                    return DownloadString(url);
                 }
                 catch
                 {
