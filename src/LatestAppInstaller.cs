@@ -292,12 +292,12 @@ namespace Zennorio.Updater2
             if (updateJsonRoot is null)
                 throw new ArgumentNullException(nameof(updateJsonRoot));
 
-            const string jsonProperyName = "regex_match";
+            const string jsonPropertyName = "regex_match";
 
-            if (!updateJsonRoot.ContainsKey(jsonProperyName))
+            if (!updateJsonRoot.ContainsKey(jsonPropertyName))
                 return null;
 
-            var matchToken = updateJsonRoot[jsonProperyName];
+            var matchToken = updateJsonRoot[jsonPropertyName];
             if (matchToken.Type != JTokenType.Array)
                 return null;
 
