@@ -154,7 +154,7 @@ namespace Zennorio.Updater2
                 }
                 else
                 {
-                    foreach (var path in Directory.GetFiles(Path.GetDirectoryName(filePath), "*", SearchOption.TopDirectoryOnly))
+                    foreach (var path in Directory.GetFiles(targetDir, "*", SearchOption.TopDirectoryOnly))
                     {
                         if (string.Equals(path, tempFilePath, StringComparison.OrdinalIgnoreCase))
                             continue;

@@ -284,7 +284,7 @@ namespace Zennorio.Updater2
                 downloadUrl = baseUrl + relativeDownloadUrl;
             }
 
-            return LatestAppInstaller.MetadataFileUrl.GetFromBaseUrl(downloadUrl, clientInfoDict);
+            return MetadataFileUrl.GetFromBaseUrl(downloadUrl, clientInfoDict);
         }
 
         private static JArray GetJsonRegexMatchRules(JObject updateJsonRoot)
