@@ -39,8 +39,11 @@ namespace Zennorio.Updater2
             var entryOffset = checksumOffset + (BitConverter.ToUInt16(bytes, checksumOffset - 64) == 0x20B ? 80 : 64);
             var tableOffset = BitConverter.ToInt32(bytes, entryOffset);
 
+            var table = new byte[BitConverter.ToInt32(bytes, tableOffset) - 8];
+            Array.Copy(bytes, tableOffset + 8, table, 0, table.Length);
+
             var signedCms = new SignedCms();
-            signedCms.Decode(bytes.Skip(tableOffset + 8).Take(BitConverter.ToInt32(bytes, tableOffset) - 8).ToArray());
+            signedCms.Decode(table);
             signedCms.CheckSignature(true);
 
             var signer = signedCms.SignerInfos[0];
